@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         VerifyBtn.Content = Lang.T("btn.verify");
         // The news header is restored only once news has loaded, so an empty or failed load keeps
         // it blank.
-        if (NewsList.ItemsSource != null)
+        if (NewsList.HasItems)
             NewsHeader.Text = Lang.T("news");
         if (string.IsNullOrEmpty(StatusLine.Text))
             StatusLine.Text = Lang.T("loading");
@@ -598,9 +598,9 @@ public partial class MainWindow : Window
                 : null;
             if (string.IsNullOrEmpty(version))
                 return;
-            // Versions are compared as ordinal strings, not numbers. The update goes ahead only
-            // when the server's version sorts after App.Version character by character.
-            if (string.CompareOrdinal(version, App.Version) <= 0)
+            // Versions are compared as numbers, so 1.10.0 comes after 1.9.0. The update goes ahead
+            // only when the server's version is newer than App.Version.
+            if (!Version.TryParse(version, out var theirs) || !Version.TryParse(App.Version, out var ours) || theirs <= ours)
                 return;
             // The running executable's hash is computed once per process and cached, so the
             // 20-minute watch does not re-read the file each time.

@@ -50,8 +50,9 @@ public static class Guard
                     // appearance is reported. Matching is by name, case-insensitively, not by
                     // path.
                     var nove = moduly.Where(m => videno.Add(m.Name)).ToList();
-                    if (nove.Count > 0)
-                        await SendAsync(stroj, sezeni, game.Id, nove, moduly.Count);
+                    // A report that does not get through leaves its modules unseen for the next pass.
+                    if (nove.Count > 0 && !await SendAsync(stroj, sezeni, game.Id, nove, moduly.Count))
+                        foreach (var m in nove) videno.Remove(m.Name);
                 }
                 catch { /* chyba při procházení modulů klientu nevadí */ }
 
@@ -124,7 +125,7 @@ public static class Guard
         catch { return "unknown"; }
     }
 
-    private static async Task SendAsync(string stroj, string sezeni, int pid, List<ModuleInfo> nove, int celkem)
+    private static async Task<bool> SendAsync(string stroj, string sezeni, int pid, List<ModuleInfo> nove, int celkem)
     {
         try
         {
@@ -140,8 +141,9 @@ public static class Guard
                 nove,
                 launcher = App.Version
             });
+            return true;
         }
-        catch { /* server může být nedostupný */ }
+        catch { /* server může být nedostupný */ return false; }
     }
 
     public sealed class ModuleInfo

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -33,7 +34,9 @@ public partial class MainWindow : Window
 
     private readonly Settings _settings = Settings.Load();
     private readonly List<CardModel> _cards = [];
-    private readonly Dictionary<string, string> _announced = [];
+    // The watch timer writes this from a pool thread while a finished download removes from it
+    // on the UI thread.
+    private readonly ConcurrentDictionary<string, string> _announced = new();
 
     private CancellationTokenSource? _cts;
     private bool _busy;
@@ -173,14 +176,15 @@ public partial class MainWindow : Window
         _tray.ContextMenuStrip = menu;
     }
 
-    private void ShowWindow()
+    private async void ShowWindow()
     {
         Show();
         WindowState = WindowState.Normal;
         Activate();
         _ = LoadNewsAsync();
+        // Awaited one by one, as on load, because _busy drops overlapping refreshes.
         foreach (var card in _cards)
-            _ = RefreshAsync(card);
+            await RefreshAsync(card);
     }
 
     public void ShowFromTray() => ShowWindow();
@@ -339,7 +343,12 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            // A timeout ends here too, so the card is given back its retry button.
+            Bar.Visibility = Visibility.Collapsed;
             StatusLine.Text = Lang.T("cancelled");
+            card.Plan = null;
+            card.ActionText = Lang.T("btn.retry");
+            card.CanAct = true;
         }
         catch (Exception ex)
         {
@@ -454,6 +463,9 @@ public partial class MainWindow : Window
             Play(card);
             return;
         }
+        // Only one check or download runs at a time, as in RefreshAsync.
+        if (_busy)
+            return;
         var folder = PathOf(card);
         try
         {
@@ -502,7 +514,7 @@ public partial class MainWindow : Window
             state.GamePath = folder;
             state.InstalledVersion = card.Plan.Version;
             _settings.Save();
-            _announced.Remove(card.Key);
+            _announced.TryRemove(card.Key, out _);
             Bar.Visibility = Visibility.Collapsed;
             StatusLine.Text = Lang.T("done");
             DetailLine.Text = "";
@@ -513,6 +525,7 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            Bar.Visibility = Visibility.Collapsed;
             StatusLine.Text = Lang.T("cancelled");
             card.CanAct = true;
             _busy = false;

@@ -23,7 +23,7 @@ public partial class App : System.Windows.Application
         get
         {
             var v = typeof(App).Assembly
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion ?? "1.0.0";
             // SourceLink za „+“ je identita commitu ze CI, ne verze.
             var plus = v.IndexOf('+');

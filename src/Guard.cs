@@ -72,7 +72,7 @@ public static class Guard
 
     private static List<ModuleInfo> Snapshot(Process game, string gameFolder)
     {
-        var out_ = new List<ModuleInfo>();
+        var modules = new List<ModuleInfo>();
         var system = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
         game.Refresh();
@@ -81,7 +81,7 @@ public static class Guard
             string? path = null;
             try { path = m.FileName; } catch { }   // některé cizí moduly nejde pojmenovat
 
-            out_.Add(new ModuleInfo
+            modules.Add(new ModuleInfo
             {
                 Name    = SafeName(m.ModuleName),
                 Where   = Kategorie(path, system, gameFolder),
@@ -90,7 +90,7 @@ public static class Guard
             });
             // Cesta k modulu jako text neletí — jen hrubý rozchod.
         }
-        return out_;
+        return modules;
     }
 
     private static string Kategorie(string? cesta, string system, string gameFolder)
@@ -134,7 +134,7 @@ public static class Guard
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             await http.PostAsJsonAsync(ReportUrl, new
             {
-                stroj,          
+                stroj,
                 sezeni,
                 pid,
                 modulu = celkem,
